@@ -315,7 +315,10 @@ namespace HotFix
             if (bRemoveOldFiles)
             {
                 FileInfo installFileInfo = new FileInfo(DstFilePath);
-                lstOldFiles = Directory.GetFiles(installFileInfo.DirectoryName, "*", SearchOption.AllDirectories).ToList();
+                // On a first install the folder may not exist yet; then there are no old files.
+                lstOldFiles = Directory.Exists(installFileInfo.DirectoryName)
+                    ? Directory.GetFiles(installFileInfo.DirectoryName, "*", SearchOption.AllDirectories).ToList()
+                    : new List<string>();
                 // Exclusions are compared with the full paths returned by Directory.GetFiles,
                 // ignoring case, so each '|'-separated entry must be a full path. An empty string
                 // excludes nothing.
@@ -537,12 +540,18 @@ namespace HotFix
             try
             {
                 // Enables the debug privilege so the parent process can be opened to read its main
-                // module path.
+                // module path, and revokes it again whether or not the lookup succeeds.
                 Process.EnterDebugMode();
-                Process proc = Process.GetCurrentProcess();
-                var parentId = HFCopyOperation.ParentProcessWrp.GetParentProcessId(proc.Id);
-                hFPath = Process.GetProcessById(parentId).MainModule.FileName;
-                Process.LeaveDebugMode();
+                try
+                {
+                    Process proc = Process.GetCurrentProcess();
+                    var parentId = HFCopyOperation.ParentProcessWrp.GetParentProcessId(proc.Id);
+                    hFPath = Process.GetProcessById(parentId).MainModule.FileName;
+                }
+                finally
+                {
+                    Process.LeaveDebugMode();
+                }
             }
             catch (Exception)
             {
@@ -660,10 +669,14 @@ namespace HotFix
                     if (root != null)
                     {
                         // Walks every token between the hive and the value name. CreateSubKey
-                        // opens each key or creates it if missing.
-                        var rootKey = new ArraySegment<string>(tokens, 1, tokens.Length - 2).Aggregate(root, (current, part) => current.CreateSubKey(part));
+                        // opens each key or creates it if missing; each parent key is closed once
+                        // its child is open, and the last key once the value is written.
+                        var rootKey = new ArraySegment<string>(tokens, 1, tokens.Length - 2).Aggregate(root, (current, part) => { using (current) return current.CreateSubKey(part); });
 
-                        rootKey.SetValue(tokens[length - 1], DstFilePath, RegistryValueKind.String);
+                        using (rootKey)
+                        {
+                            rootKey.SetValue(tokens[length - 1], DstFilePath, RegistryValueKind.String);
+                        }
                     }
                 }
             }

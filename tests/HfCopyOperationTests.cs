@@ -119,6 +119,10 @@ namespace HFCopyOperation.Tests
             Assert.Equal(File.ReadAllBytes(packages.Signed), File.ReadAllBytes(Dst("app.dll")));
             Assert.Equal(new[] { Dst("keep") }, Directory.GetDirectories(folder));
             Assert.True(File.Exists(Dst(Path.Combine("keep", "Kept.txt"))));
+
+            // A first install into a folder that does not exist yet.
+            BackupInstallCommit(new HfCopyOperation(log, progress, Package(packages.Signed), Dst("new"), false, "", "app.dll", true, ""));
+            Assert.Equal(File.ReadAllBytes(packages.Signed), File.ReadAllBytes(Dst(Path.Combine("new", "app.dll"))));
         }
 
         [Fact]
