@@ -284,7 +284,7 @@ namespace HotFix
         void BackupOldFile()
         {
             if (status!=null)
-                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_BACKUP, DstFilePath).ToString()));
+                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_BACKUP, DstFilePath)));
             else
             {
                 WriteLine("HfCopyOperation.BackupOldFile: status is null.");
@@ -350,7 +350,7 @@ namespace HotFix
         void InstallNewFile()
         {
             if (status != null)
-                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_INSTALL, DstFilePath).ToString()));
+                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_INSTALL, DstFilePath)));
             else
             {
                 WriteLine("HfCopyOperation.InstallNewFile: status is null.");
@@ -382,7 +382,7 @@ namespace HotFix
             SetRegValue();
 
             if (status != null)
-                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_CLEANUP, DstFilePath).ToString()));
+                status(new ProgressEvent(string.Format(Resources.IDS_FMT_FILE_CLEANUP, DstFilePath)));
             else
             {
                 WriteLine("HfCopyOperation.CleanupBackup: status is null.");
