@@ -78,7 +78,7 @@ namespace HotFix
         public static extern IntPtr LoadLibrary(string libraryName);
 
         [DllImport("kernel32", SetLastError = true)]
-        public static extern IntPtr GetProcAddress(IntPtr hWnd, string procedureName);
+        public static extern IntPtr GetProcAddress(IntPtr hModule, string procedureName);
 
         public string SrcFilePath
         {
@@ -231,7 +231,7 @@ namespace HotFix
             this.sRemoveExcludeFiles = sRemoveExcludeFiles;
         }
 
-        void Init(string strDstFolder, bool bDoesNotCheckVersion)
+        void Init(string strDstFilePath, bool bDoesNotCheckVersion)
         {
             WriteLine("Creating HFCopy operation. Src='" + SrcFilePath + "', Dst='" + DstFilePath + "'.");
             if (!File.Exists(SrcFilePath))
@@ -496,7 +496,7 @@ namespace HotFix
 
         bool IsFileNeedToBeReplaced()
         {
-            bool bIsReplaced = false;
+            bool bNeedsReplacement = false;
             var srcVersionInfo = FileVersionInfo.GetVersionInfo(SrcFilePath);
 
             FileVersionInfo existanceVersionInfo = null;
@@ -508,10 +508,10 @@ namespace HotFix
             {
                 // A missing destination always needs the file, and the version comparison below is
                 // skipped.
-                bIsReplaced = true;
+                bNeedsReplacement = true;
             }
 
-            if (!bIsReplaced)
+            if (!bNeedsReplacement)
             {
                 long srcVersion = srcVersionInfo.FilePrivatePart;
                 srcVersion += ((long)srcVersionInfo.FileBuildPart) << 16;
@@ -529,9 +529,9 @@ namespace HotFix
 
                 // Equal versions count as needing replacement, so reinstalling the same build
                 // still copies the file.
-                bIsReplaced = (existVersion <= srcVersion);
+                bNeedsReplacement = (existVersion <= srcVersion);
             }
-            return bIsReplaced;
+            return bNeedsReplacement;
         }
 
         private string GetHFPath()
@@ -671,11 +671,11 @@ namespace HotFix
                         // Walks every token between the hive and the value name. CreateSubKey
                         // opens each key or creates it if missing; each parent key is closed once
                         // its child is open, and the last key once the value is written.
-                        var rootKey = new ArraySegment<string>(tokens, 1, tokens.Length - 2).Aggregate(root, (current, part) => { using (current) return current.CreateSubKey(part); });
+                        var valueKey = new ArraySegment<string>(tokens, 1, tokens.Length - 2).Aggregate(root, (current, part) => { using (current) return current.CreateSubKey(part); });
 
-                        using (rootKey)
+                        using (valueKey)
                         {
-                            rootKey.SetValue(tokens[length - 1], DstFilePath, RegistryValueKind.String);
+                            valueKey.SetValue(tokens[length - 1], DstFilePath, RegistryValueKind.String);
                         }
                     }
                 }
